@@ -10,7 +10,7 @@ using BepInEx;
 using BepInEx.Bootstrap;
 using BepInEx.Logging;
 using UnityEngine;
-using Converter = System.Converter<Recipe, RecipeInfo>;
+using Converter = System.Converter<Recipe, AchievementTracker.RecipeInfo>;
 using Debug = UnityEngine.Debug;
 
 namespace AchievementTracker
