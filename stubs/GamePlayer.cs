@@ -49,7 +49,8 @@ public class Player : Character
 
     /// <summary>
     /// The game's own check: each material used at this quality (upgrade-only ones when upgrading),
-    /// counted over the inventory and the nearby-chest cache, or only discovered when discover is set.
+    /// counted over the inventory and the nearby-chest cache (items below the world level
+    /// do not count), or only discovered when discover is set.
     /// </summary>
     bool HaveRequirementItems(Recipe piece, bool discover, int qualityLevel, int amount)
     {
@@ -60,7 +61,8 @@ public class Player : Character
             string token = r.m_resItem.m_itemData.m_shared.m_name;
             bool ok = discover ? IsKnownMaterial(token)
                 : Inventory_NearbyChests_Cache.chests.Where(c => c).Select(c => c.GetInventory()).Append(m_inventory)
-                    .SelectMany(i => i.GetAllItems()).Where(i => i.m_shared.m_name == token).Sum(i => i.m_stack) >= r.m_amount * amount;
+                    .SelectMany(i => i.GetAllItems()).Where(i => i.m_shared.m_name == token && i.m_worldLevel >= Game.m_worldLevel)
+                    .Sum(i => i.m_stack) >= r.m_amount * amount;
             any |= ok;
             all &= ok;
         }
