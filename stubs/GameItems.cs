@@ -28,9 +28,9 @@ public class ItemDrop : MonoBehaviour
 
         public float GetArmor() => m_shared.m_armor + (m_quality - 1) * m_shared.m_armorPerLevel;
         public float GetMaxDurability() => m_shared.m_maxDurability + (m_quality - 1) * m_shared.m_durabilityPerLevel;
-        public float GetBaseBlockPower() => m_shared.m_blockPower + (m_quality - 1) * m_shared.m_blockPowerPerLevel;
+        public float GetBaseBlockPower() => m_shared.m_blockPower;
 
-        public enum ItemType { None, Material, Consumable, OneHandedWeapon, Shield, Chest, Tool }
+        public enum ItemType { None, Material, Consumable, OneHandedWeapon, Chest, Tool }
 
         public class SharedData
         {
@@ -47,14 +47,14 @@ public class ItemDrop : MonoBehaviour
             public ItemDrop m_appendToolTip;
             public PieceTable m_buildPieces;
             public int m_maxQuality = 1;
-            public float m_armor, m_armorPerLevel, m_maxDurability, m_durabilityPerLevel, m_blockPower, m_blockPowerPerLevel;
+            public float m_armor, m_armorPerLevel, m_maxDurability, m_durabilityPerLevel, m_blockPower;
         }
     }
 }
 
 public class Skills
 {
-    public enum SkillType { None, Swords, Clubs, Blocking }
+    public enum SkillType { None, Swords, Clubs }
 }
 
 public class Attack
@@ -66,9 +66,9 @@ public class HitData
 {
     public struct DamageTypes
     {
-        public float m_blunt, m_slash, m_pierce, m_fire, m_frost, m_poison;
+        public float m_blunt, m_slash, m_fire;
 
-        public float GetTotalDamage() => m_blunt + m_slash + m_pierce + m_fire + m_frost + m_poison;
+        public float GetTotalDamage() => m_blunt + m_slash + m_fire;
     }
 }
 
@@ -96,7 +96,7 @@ public class Piece : MonoBehaviour
     public bool m_enabled = true;
     public Requirement[] m_resources = new Requirement[0];
 
-    public enum PieceCategory { Misc, Crafting, Building, Furniture }
+    public enum PieceCategory { Misc, Crafting }
 
     public class Requirement
     {

@@ -87,7 +87,7 @@ public class Inventory
 
 public enum AchievementDifficulty { Any, Normal, Hard }
 
-public enum PlayerStatType { Deaths, Trophies, KilledTrophies, TreeChopsBeech, TreeChopsPine }
+public enum PlayerStatType { Trophies, KilledTrophies, TreeChopsBeech }
 
 public enum RequirementOperator { GreaterOrEqual, Equal }
 
