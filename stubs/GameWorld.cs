@@ -28,11 +28,6 @@ public class ZNetView : MonoBehaviour
         ZNetScene.instance.m_instances[m_zdo] = this;
     }
 
-    void OnDestroy()
-    {
-        if (m_zdo != null) ZNetScene.instance?.m_instances.Remove(m_zdo);
-    }
-
     public bool IsValid() => m_zdo != null;
     public ZDO GetZDO() => m_zdo;
     public bool IsOwner() => m_zdo.GetOwner() == ZDOMan.GetSessionID();

@@ -35,7 +35,7 @@ namespace UnityEngine
             return copy;
         }
 
-        public static T Instantiate<T>(T original) where T : Object => (T)(Object)((GameObject)(Object)original).Clone();
+        public static GameObject Instantiate(GameObject original) => original.Clone();
 
         public static void Destroy(Object o)
         {

@@ -10,7 +10,7 @@ namespace Host
     public static class SampleWorld
     {
         /// <summary>The second player's user id; the server's is 1.</summary>
-        public const long OtherPlayer = 4242;
+        const long OtherPlayer = 4242;
 
         static readonly List<GameObject> Prefabs = new List<GameObject>();
 
