@@ -8,6 +8,7 @@ using System.Text;
 using System.Threading;
 using AchievementTracker;
 using BepInEx;
+using BepInEx.Bootstrap;
 using BepInEx.Logging;
 using Host;
 using Newtonsoft.Json.Linq;
@@ -25,19 +26,33 @@ namespace AchievementTracker.Tests
         public GameFixture()
         {
             SampleWorld.Load();
-            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            Port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            Directory.CreateDirectory(Paths.ConfigPath);
-            File.WriteAllText(Path.Combine(Paths.ConfigPath, HostPlugin.Guid + ".cfg"), "[Server]\nPort = " + Port + "\nRefreshSeconds = 0\n");
+            Port = FreePort();
+            WriteConfig(Port);
             _manager = Program.LoadPlugins(typeof(SampleMod), typeof(HostPlugin));
         }
 
-        /// <summary>Sends a raw request head and gives the status code, content type and body.</summary>
-        public (int Code, string Type, string Body) Send(string head)
+        public static int FreePort()
         {
-            using TcpClient c = new TcpClient("127.0.0.1", Port);
+            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
+        }
+
+        /// <summary>The plug-in's .cfg: the port, and a tick as often as the plug-in allows.</summary>
+        public static void WriteConfig(int port)
+        {
+            Directory.CreateDirectory(Paths.ConfigPath);
+            File.WriteAllText(Path.Combine(Paths.ConfigPath, HostPlugin.Guid + ".cfg"), "[Server]\nPort = " + port + "\nRefreshSeconds = 0\n");
+        }
+
+        public (int Code, string Type, string Body) Send(string head) => Send(Port, head);
+
+        /// <summary>Sends a raw request head and gives the status code, content type and body.</summary>
+        public static (int Code, string Type, string Body) Send(int port, string head)
+        {
+            using TcpClient c = new TcpClient("127.0.0.1", port);
             NetworkStream s = c.GetStream();
             byte[] req = Encoding.ASCII.GetBytes(head + "\r\n\r\n");
             s.Write(req, 0, req.Length);
@@ -141,6 +156,29 @@ namespace AchievementTracker.Tests
             JObject host = JObject.Parse(_game.Get("/api/host").Body);
             Assert.Equal("built-in", (string)host["name"]);
             Assert.Equal("", (string)host["error"]);
+        }
+
+        [Fact]
+        public void DestroyingThePluginStopsItsListeners()
+        {
+            string cfg = Path.Combine(Paths.ConfigPath, HostPlugin.Guid + ".cfg");
+            string before = File.ReadAllText(cfg);
+            PluginInfo info = Chainloader.PluginInfos[HostPlugin.Guid];
+            int port = GameFixture.FreePort();
+            try
+            {
+                GameFixture.WriteConfig(port);
+                GameObject manager = Program.LoadPlugins(typeof(HostPlugin));
+                Assert.Equal(200, GameFixture.Send(port, "GET /api/host HTTP/1.1\r\nHost: localhost:" + port).Code);
+                UnityEngine.Object.Destroy(manager);
+                SocketException refused = Assert.Throws<SocketException>(() => new TcpClient("127.0.0.1", port).Dispose());
+                Assert.Equal(SocketError.ConnectionRefused, refused.SocketErrorCode);
+            }
+            finally
+            {
+                File.WriteAllText(cfg, before);
+                Chainloader.PluginInfos[HostPlugin.Guid] = info;
+            }
         }
 
         [Fact]
