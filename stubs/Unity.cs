@@ -95,21 +95,13 @@ namespace UnityEngine
 
         public T GetComponent<T>() => gameObject.GetComponent<T>();
 
-        public T GetComponentInParent<T>()
-        {
-            for (Transform t = transform; t != null; t = t.parent)
-            {
-                T c = t.gameObject.GetComponent<T>();
-                if (c != null) return c;
-            }
-            return default;
-        }
+        /// <summary>No object here has a parent, so only its own object is searched.</summary>
+        public T GetComponentInParent<T>() => gameObject.GetComponent<T>();
     }
 
     public class Transform : Component
     {
         public Vector3 position;
-        public Transform parent;
     }
 
     public class Behaviour : Component { }
