@@ -141,7 +141,7 @@ namespace AchievementTracker
             int s = 0;
             foreach (AchievementList l in Achievements.m_instance.m_achievementLists)
                 foreach (Achievement a in l.m_achievements)
-                    s = s * 31 + a.m_itemCraftTriggers.Count + a.m_piecePlacedTriggers.Count * 7
+                    if (a != null) s = s * 31 + a.m_itemCraftTriggers.Count + a.m_piecePlacedTriggers.Count * 7
                       + a.m_enemyStatsTriggers.Count * 13 + a.m_itemPickupTriggers.Count * 17
                       + a.m_foodEatenTriggers.Count * 19 + 1;
             return s;

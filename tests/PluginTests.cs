@@ -142,6 +142,17 @@ namespace AchievementTracker.Tests
         }
 
         [Fact]
+        public void StateSkipsANullGoal()
+        {
+            TrackerModule module = new TrackerModule(new ManualLogSource("test"), ".");
+            var goals = Achievements.m_instance.m_achievementLists[0].m_achievements;
+            goals.Add(null);
+            try { module.Tick(); }
+            finally { goals.Remove(null); }
+            Assert.Contains("\"ok\":true", module.Handle("/api/state", ""));
+        }
+
+        [Fact]
         public void RebuildRaisesTheCatalogVersion()
         {
             int v = (int)_game.Poll("/api/catalog", c => (int)c["v"] != 0)["v"];
