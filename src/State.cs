@@ -7,7 +7,7 @@ namespace AchievementTracker
     ///
     /// `CatalogV` is the catalog version this state belongs to.
     ///
-    /// `ChestDist` holds a distance per chest prefab.
+    /// `ChestDist` holds the nearest chest's distance per item token.
     /// </summary>
     internal sealed record State(
         bool Ok,

@@ -10,8 +10,6 @@ using BepInEx;
 using BepInEx.Bootstrap;
 using BepInEx.Logging;
 using UnityEngine;
-using Converter = System.Converter<Recipe, AchievementTracker.RecipeInfo>;
-using Debug = UnityEngine.Debug;
 
 namespace AchievementTracker
 {
@@ -223,10 +221,9 @@ namespace AchievementTracker
             foreach (KeyValuePair<string, List<Recipe>> kv in byItem)
             {
                 Name(kv.Key);
-                // The cast gives the lambda its delegate type for ConvertAll.
-                recipes[kv.Key] = kv.Value.ConvertAll((Converter)(r => new RecipeInfo(
+                recipes[kv.Key] = kv.Value.ConvertAll(r => new RecipeInfo(
                     StationTok(r.m_craftingStation), r.m_minStationLevel, r.m_craftingStation != null && r.m_craftingStation.m_upgrader, r.m_amount, r.m_enabled, r.m_noCraftOnlyUpgrade,
-                    r.m_requireOnlyOneIngredient, Mats(r.m_resources))));
+                    r.m_requireOnlyOneIngredient, Mats(r.m_resources)));
             }
 
             Dictionary<string, ItemStats> stats = new Dictionary<string, ItemStats>();
@@ -383,13 +380,13 @@ namespace AchievementTracker
             {
                 PieceTable tbl = i.m_itemData.m_shared.m_buildPieces;
                 if (tbl == null) continue;
-                string shieldTok = Tok(i); Name(shieldTok);
+                string toolTok = Tok(i); Name(toolTok);
                 foreach (GameObject po in tbl.m_pieces)
                 {
                     Piece p = po ? po.GetComponent<Piece>() : null;
                     if (p == null || string.IsNullOrEmpty(p.m_name) || pieces.ContainsKey(po.name)) continue;
                     Name(p.m_name);
-                    pieces[po.name] = new PieceInfo(p.m_name, shieldTok, p.m_category.ToString(),
+                    pieces[po.name] = new PieceInfo(p.m_name, toolTok, p.m_category.ToString(),
                         StationTok(p.m_craftingStation), p.m_enabled, Mats(p.m_resources));
                 }
             }
@@ -397,10 +394,9 @@ namespace AchievementTracker
             foreach (string k in _itemByToken.Keys) Name(k);
             // The version is bumped before the JSON is written, so the catalog and every later
             // state share the same number.
-            int v0 = ++_catalogVersion;
             // ModdedRequirements needs _achs, _itemByToken and _creaturePrefab to be filled
             // already.
-            _catalogJson = Json.Write(new Catalog(v0, DateTime.Now.ToString("HH:mm:ss", CultureInfo.InvariantCulture), achs, ModdedRequirements(), recipes, stats, cook, ferment, smelt, drops, pickables, creatures, fishBiomes, fishBait, treeBiomes, pieces, _names));
+            _catalogJson = Json.Write(new Catalog(++_catalogVersion, DateTime.Now.ToString("HH:mm:ss", CultureInfo.InvariantCulture), achs, ModdedRequirements(), recipes, stats, cook, ferment, smelt, drops, pickables, creatures, fishBiomes, fishBait, treeBiomes, pieces, _names));
             _log.LogInfo("Catalog v" + _catalogVersion + ": " + _achs.Count + " achievements, " + byItem.Count + " crafted items, " + cook.Count + " cooking conversions");
         }
 
@@ -495,8 +491,7 @@ namespace AchievementTracker
             {
                 string prefab;
                 _creaturePrefab.TryGetValue(key, out prefab);
-                string item; ItemDrop idi;
-                item = _itemByToken.TryGetValue(key, out idi) && idi ? idi.name : null;
+                string item = _itemByToken.TryGetValue(key, out ItemDrop idi) && idi ? idi.name : null;
                 name = DisplayNames.ForToken(key, Loc(key), prefab, item);
             }
             else
@@ -584,7 +579,7 @@ namespace AchievementTracker
             }
 
             // Nearby chests hold materials just as usable as ones on us.
-            Dictionary<string, float> chestPos = new Dictionary<string, float>();
+            Dictionary<string, float> chestDist = new Dictionary<string, float>();
             Vector3 wp = player.transform.position;
             // Distances use the chest lists from the last availability pass, which may be up to
             // AvailEvery seconds old. Destroyed containers are skipped, and tokens whose chests
@@ -594,7 +589,7 @@ namespace AchievementTracker
                 float near = float.MaxValue;
                 foreach (Container c in e.Value) if (c) near = Mathf.Min(near, Vector3.Distance(wp, c.transform.position));
                 // This rounds to one decimal place, so 12.345 m becomes 12.3.
-                if (near < float.MaxValue) chestPos[e.Key] = Mathf.Round(near * 10) / 10f;
+                if (near < float.MaxValue) chestDist[e.Key] = Mathf.Round(near * 10) / 10f;
             }
 
             // The size reported in Perf is that of the previous state string, because the new one
@@ -604,7 +599,7 @@ namespace AchievementTracker
                 Safe(() => Achievements.GetCurrentAchievementDifficulty().ToString(), "?"),
                 new CheatInfo(Safe(() => Achievements.CanGetAchievements(false), true), prof.m_usedCheats,
                               Safe(() => player.GetInventory().AnyCheatedItem(), false), Game.isModded),
-                achs, kills, inv, Stations(player), _avail, chestPos, _known,
+                achs, kills, inv, Stations(player), _avail, chestDist, _known,
                 new Perf((float)_lastTickMs, (float)_maxTickMs, (float)_catalogMs, (float)_availMs, _stateJson.Length)));
         }
 
@@ -1018,7 +1013,7 @@ namespace AchievementTracker
             foreach (PluginInfo info in Chainloader.PluginInfos.Values)
             {
                 Assembly asm = info != null && info.Instance ? info.Instance.GetType().Assembly : null;
-                if (asm != null && scan.PluginAsms.Add(asm) && info.Metadata.GUID != "gardarex.achievementtracker" && asm != self)
+                if (asm != null && scan.PluginAsms.Add(asm) && info.Metadata.GUID != HostPlugin.Guid && asm != self)
                     mods.Add(new KeyValuePair<Assembly, string>(asm, info.Metadata.Name));
             }
             if (_staticFields == null)

@@ -174,6 +174,4 @@ namespace UnityEngine
 
         public bool Contains(string name) => _assets.Contains(name);
     }
-
-    public static class Debug { }
 }
