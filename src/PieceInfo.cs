@@ -1,7 +1,4 @@
 using System.Collections.Generic;
-using Newtonsoft.Json;
-using Newtonsoft.Json.Serialization;
-using UnityEngine;
 
 namespace AchievementTracker
 {

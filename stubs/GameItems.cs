@@ -1,6 +1,5 @@
 // Stand-in for the game's own classes (global namespace), not the game: items, recipes, pieces,
 // stations and the creatures, plants and fish the catalogue reads.
-using System;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
